@@ -18,19 +18,18 @@ namespace BepInEx.Configuration
 
     public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
+        private readonly T _minValue, _maxValue;
+
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            MinValue = minValue;
-            MaxValue = maxValue;
+            _minValue = minValue;
+            _maxValue = maxValue;
         }
-
-        public T MinValue { get; }
-        public T MaxValue { get; }
 
         internal override object Clamp(object value)
         {
-            if (MinValue.CompareTo(value) > 0) return MinValue;
-            return MaxValue.CompareTo(value) < 0 ? MaxValue : value;
+            if (_minValue.CompareTo(value) > 0) return _minValue;
+            return _maxValue.CompareTo(value) < 0 ? _maxValue : value;
         }
     }
 
@@ -40,12 +39,10 @@ namespace BepInEx.Configuration
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class ConfigEntryBase
