@@ -120,7 +120,7 @@ namespace BepInEx.Configuration
         {
             var definition = new ConfigDefinition(section, key);
             if (_entries.TryGetValue(definition, out ConfigEntryBase bound)) return (ConfigEntry<T>)bound;
-            var entry = new ConfigEntry<T>(definition, defaultValue, configDescription ?? new ConfigDescription(""));
+            var entry = new ConfigEntry<T>(definition, defaultValue, configDescription);
             if (_unbound.Remove(definition, out string text)) entry.Deserialize(text);
             _entries[definition] = entry;
             return entry;

@@ -63,7 +63,6 @@ namespace UnityEngine.Networking
             InProgress,
             Success,
             ConnectionError,
-            ProtocolError,
             DataProcessingError
         }
 
@@ -74,7 +73,7 @@ namespace UnityEngine.Networking
             _uri = uri;
         }
 
-        public Result result { get; private set; } = Result.InProgress;
+        public Result result { get; private set; }
         public string error { get; private set; }
         internal AudioClip Clip { get; private set; }
 
