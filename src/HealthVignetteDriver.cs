@@ -30,7 +30,7 @@ namespace JaldeRen
         private void OnEnable()
         {
             Camera.onPostRender += OnCameraPostRender;
-            _sound = gameObject.AddComponent<HeartbeatSound>();
+            if (_sound == null) _sound = gameObject.AddComponent<HeartbeatSound>();
         }
 
         private void OnDisable()
