@@ -65,7 +65,7 @@ namespace JaldeRen
             // Observe runs before HasTakenDamage is read, so healing to full this frame takes
             // effect immediately.
             DamageGate.Observe(eligible ? player : null);
-            bool tookDamageAfterLogin = DamageGate.HasTakenDamage;
+            bool hasTakenDamage = DamageGate.HasTakenDamage;
             // Consumed every frame, including ineligible ones, so a hit queued while dead or
             // teleporting never flashes later.
             float directFlashTrigger = DamageGate.ConsumeDirectFlash();
@@ -90,7 +90,7 @@ namespace JaldeRen
 
             // For example, with the start at 65% and health at 26%, the target is (65 - 26) / 65 =
             // 0.6.
-            float target = eligible && tookDamageAfterLogin && Plugin.Enabled.Value
+            float target = eligible && hasTakenDamage && Plugin.Enabled.Value
                 ? Mathf.Clamp01((startHealth - health) / startHealth)
                 : 0f;
             // Gentle tween, never a jagged strobe as health oscillates near the threshold.
@@ -103,7 +103,7 @@ namespace JaldeRen
             _pulsePhase -= Mathf.Floor(_pulsePhase);
 
             float heartbeatStartHealth = Mathf.Max(1f, Plugin.HeartbeatStartPercent.Value);
-            bool heartbeatEligible = eligible && tookDamageAfterLogin && Plugin.HeartbeatEnabled.Value
+            bool heartbeatEligible = eligible && hasTakenDamage && Plugin.HeartbeatEnabled.Value
                 && health <= heartbeatStartHealth;
             float heartbeatSeverity = heartbeatEligible
                 ? Mathf.Clamp01((heartbeatStartHealth - health) / heartbeatStartHealth) : 0f;
